@@ -69,8 +69,7 @@ namespace TransEMV
         public TransEMVProcess()
         {
             m_DisplayForm = new DisplayProc(EnumTransStatus.ApplicationStart);
-            // Cnf is still null at this point, so this constructor cannot complete as written; the
-            // other constructor sets Cnf first.
+            Cnf = new ConfigApp();
             m_tranPtr = new TranPTR(Cnf.WorkingDirectory);
         }
 
