@@ -55,14 +55,10 @@ namespace Utils
         {
             float lineHeight = m_Font.GetHeight(e.Graphics);
             float y = e.MarginBounds.Top;
-            using (StringFormat format = new StringFormat(StringFormatFlags.DirectionRightToLeft))
+            while (m_NextLine < m_Lines.Length && y + lineHeight <= e.MarginBounds.Bottom)
             {
-                while (m_NextLine < m_Lines.Length && y + lineHeight <= e.MarginBounds.Bottom)
-                {
-                    e.Graphics.DrawString(m_Lines[m_NextLine++], m_Font, Brushes.Black,
-                                          new RectangleF(e.MarginBounds.Left, y, e.MarginBounds.Width, lineHeight), format);
-                    y += lineHeight;
-                }
+                e.Graphics.DrawString(m_Lines[m_NextLine++], m_Font, Brushes.Black, e.MarginBounds.Left, y);
+                y += lineHeight;
             }
             e.HasMorePages = m_NextLine < m_Lines.Length;
         }

@@ -21,10 +21,11 @@ namespace PRUtility
 
         /// <summary>
         /// Encrypts the file in place; a file that is already encrypted stays as it is. err is
-        /// set when it fails.
+        /// "", or the error when it fails.
         /// </summary>
         public static bool EncryptAshEMVFile(string path, ref string err, int protectionScope)
         {
+            err = "";
             try
             {
                 byte[] data = File.ReadAllBytes(path);

@@ -359,13 +359,13 @@ namespace TransEMV
                         }
                         else
                         {
-                            sData = Encoding.GetEncoding(Cnf.ReceiveEncoding).GetString(recBuf, cRead, rHdr.BodyLength);
+                            sData = Encoding.GetEncoding(Cnf.ReceiveEncoding).GetString(recBuf, TransHdr.GetLength(), rHdr.BodyLength);
                             
 
 
                             try
                             {
-                                rMsg = new TransEMVMsg(rHdr, sData, recBuf, cRead);                                
+                                rMsg = new TransEMVMsg(rHdr, sData, recBuf, TransHdr.GetLength());                                
                                 Utils.Utils.FileWriteToLog(LogObj, "<GET>" + rMsg.ReceiveMessageToLogString(sData), false);
 
                             }

@@ -32,6 +32,13 @@ namespace TransEMV
             DateTime Now = DateTime.Now;
             DisplayTime.Text = "זמן התחלת שידור: " + Now.ToShortDateString() + " " + Now.ToShortTimeString();
             DisplayMsgDT = DateTime.Now;
+            // Under Mono a hidden label has no handle, and InvokeRequired is false for a control
+            // without one, so the updates from other threads would never be posted. Mono also
+            // wraps an AutoSize label's text at its MinimumSize width.
+            IntPtr h = DisplayProccessMsg.Handle;
+            h = DisplayMsgCode.Handle;
+            h = DisplayMsgBlock.Handle;
+            DisplayMsgCode.MinimumSize = DisplayMsgBlock.MinimumSize = System.Drawing.Size.Empty;
             if (bAutoClose)
             {
                 m_tim = new System.Windows.Forms.Timer();
@@ -206,7 +213,9 @@ namespace TransEMV
                         if (DisplayProccessMsg.InvokeRequired && DisplayFinalMsg.InvokeRequired &&
                             DisplayMsgBlock.InvokeRequired && DisplayMsgCode.InvokeRequired)
                         {
-                            DisplayProccessMsg.Invoke(new MethodInvoker(delegate
+                            // Posted, not waited for: under Mono, Close() of a modal form raises
+                            // FormClosed at once, which waits for the lock held here.
+                            DisplayProccessMsg.BeginInvoke(new MethodInvoker(delegate
                             {
                                 Close();
                             }));
