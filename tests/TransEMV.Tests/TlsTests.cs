@@ -1,0 +1,137 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using TransEMV;
+using TransStructures;
+using Xunit;
+
+namespace TransEMV.Tests
+{
+    /// <summary>
+    /// Self-signed certificates from openssl: the client's goes into Mono's CurrentUser My store
+    /// with its key (certmgr), the host's into the trusted roots Mono's TLS reads
+    /// (~/.config/.mono/new-certs/Trust); the host stand-in speaks TLS with it.
+    /// </summary>
+    public class TlsFixture : IDisposable
+    {
+        const string Password = "pw";
+        public readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string trustFile;
+        public readonly X509Certificate2 clientCert;
+        public readonly HostStub.Host host;
+
+        static string Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                    throw new Exception(file + " " + args + ": " + output);
+                return output.Trim();
+            }
+        }
+
+        string MakeCertificate(string name, string commonName)
+        {
+            string key = Path.Combine(dir, name + ".key"), crt = Path.Combine(dir, name + ".crt"), pfx = Path.Combine(dir, name + ".pfx");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + commonName + " -keyout " + key + " -out " + crt);
+            Run("openssl", "pkcs12 -export -in " + crt + " -inkey " + key + " -out " + pfx + " -passout pass:" + Password
+                + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            return pfx;
+        }
+
+        public TlsFixture()
+        {
+            Directory.CreateDirectory(dir);
+            string hostPfx = MakeCertificate("host", "127.0.0.1");
+            string clientPfx = MakeCertificate("client", "7654321");
+            clientCert = new X509Certificate2(clientPfx, Password);
+            Run("certmgr", "-add -c -p " + Password + " My " + clientPfx);
+            Run("certmgr", "-importKey -p " + Password + " My " + clientPfx);
+            string trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            Directory.CreateDirectory(trustDir);
+            // Looked up by the hash of the subject, as OpenSSL's hashed certificate folders are.
+            trustFile = Path.Combine(trustDir, Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, "host.crt")) + ".0");
+            File.Copy(Path.Combine(dir, "host.crt"), trustFile, true);
+            host = new HostStub.Host(Path.Combine(TestDataPath(), "data"), 0, new X509Certificate2(hostPfx, Password));
+            host.Start();
+        }
+
+        static string TestDataPath()
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "HostStub"));
+        }
+
+        public void Dispose()
+        {
+            host.Stop();
+            File.Delete(trustFile);
+            X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            my.Open(OpenFlags.ReadWrite);
+            my.Remove(clientCert);
+            my.Close();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>
+    /// START's CERT_SSL.
+    /// </summary>
+    public class TlsTests : IClassFixture<TlsFixture>
+    {
+        readonly string dir;
+        readonly X509Certificate2 clientCert;
+        readonly HostStub.Host host;
+
+        public TlsTests(TlsFixture fixture)
+        {
+            dir = fixture.dir;
+            clientCert = fixture.clientCert;
+            host = fixture.host;
+        }
+
+        string Terminal(long retailer, string thumbPrint)
+        {
+            string wd = Path.Combine(dir, "terminal" + retailer);
+            Directory.CreateDirectory(wd);
+            File.WriteAllText(Path.Combine(wd, "START.txt"), "<StartInfo><RetailerNumber>" + retailer + "</RetailerNumber><Address>127.0.0.1</Address>"
+                + "<TcpipPort>" + host.Port + "</TcpipPort><ConnectByType>CERT_SSL</ConnectByType><ThumbPrint>" + thumbPrint + "</ThumbPrint></StartInfo>");
+            return wd;
+        }
+
+        static byte[] Record(long retailer)
+        {
+            return Encoding.ASCII.GetBytes("20261214110000000000001|0100|4580111122223337|000000|9900||376|1|" + retailer);
+        }
+
+        [Fact]
+        public void AuthReqOverTlsWithTheClientCertificate()
+        {
+            TransEMVDLL dll = new TransEMVDLL(Terminal(7654321, clientCert.Thumbprint));
+            byte[] outData;
+            int reason, field;
+
+            int ret = dll.AuthReq(Record(7654321), out outData, out reason, out field);
+
+            Assert.Equal((int)TransReturnCode.Success, ret);
+            Assert.Matches("^[0-9]{7}$", Encoding.ASCII.GetString(outData));
+            Assert.Contains("Certificate Authentication successful", File.ReadAllText(Path.Combine(dir, "terminal7654321", "LOGS", "Trans.log")));
+        }
+
+        [Fact]
+        public void NoMatchingCertificateIsAConnectionFailure()
+        {
+            TransEMVDLL dll = new TransEMVDLL(Terminal(1112223, "00AA"));
+            byte[] outData;
+            int reason, field;
+
+            int ret = dll.AuthReq(Record(1112223), out outData, out reason, out field);
+
+            Assert.Equal((int)TransReturnCode.ConnectionFailed, ret);
+            Assert.Contains("Certificate", dll.InfoText);
+        }
+    }
+}
