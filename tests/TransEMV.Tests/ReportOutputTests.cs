@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using TransEMV;
 using TransStructures;
 using Xunit;
 
@@ -16,42 +15,26 @@ namespace TransEMV.Tests
     /// </summary>
     public class ReportOutputTests : IDisposable
     {
-        readonly string wd = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        readonly HostStub.Host host;
-
-        static string RepoPath(params string[] parts)
-        {
-            return Path.GetFullPath(Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".." }.Concat(parts).ToArray()));
-        }
+        readonly TerminalFixture t = new TerminalFixture();
 
         public ReportOutputTests()
         {
-            host = new HostStub.Host(RepoPath("stubs", "HostStub", "data"), 0);
-            host.Start();
-            Directory.CreateDirectory(wd);
-            WriteStart("");
-            Assert.Equal((int)TransReturnCode.Success, new TransEMVDLL(wd).StartBatch());
-            File.Copy(RepoPath("example", "tran.txt"), Path.Combine(wd, "tran.txt"));
+            t.Install();
+            t.Tran(TerminalFixture.Record(TerminalFixture.Card("458011112222333"), 12550),
+                   TerminalFixture.Record(TerminalFixture.Card("458099998888777"), 2500, true));
         }
 
         public void Dispose()
         {
-            host.Stop();
-            Directory.Delete(wd, true);
-        }
-
-        void WriteStart(string print)
-        {
-            File.WriteAllText(Path.Combine(wd, "START.txt"), "<StartInfo><RetailerNumber>1234567</RetailerNumber><Address>127.0.0.1</Address>"
-                + "<TcpipPort>" + host.Port + "</TcpipPort>" + print + "</StartInfo>");
+            t.Dispose();
         }
 
         [Fact]
         public void ReportWindowHoldsTheReport()
         {
-            WriteStart("<PrintOnScreen>true</PrintOnScreen>");
+            t.EditStart(s => s.PrintOnScreen = true);
 
-            Assert.Equal((int)TransReturnCode.Success, new TransEMVDLL(wd).StartBatch());
+            Assert.Equal((int)TransReturnCode.Success, t.Batch());
 
             TransReportForm form = null;
             for (int i = 0; i < 100 && form == null; i++, Thread.Sleep(100))
@@ -59,7 +42,7 @@ namespace TransEMV.Tests
             Assert.NotNull(form);
             string text = form.txtReport;
             form.Invoke(new MethodInvoker(form.Close));
-            Assert.Contains("165.50", text);
+            Assert.Contains("458011******3337", text);
             Assert.Contains("זיכויים: 1 סכום: 25.00", text);
         }
 
@@ -69,24 +52,28 @@ namespace TransEMV.Tests
             string pdfDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             Directory.CreateDirectory(pdfDir);
             string[] before = Directory.GetFiles(pdfDir);
-            WriteStart("<PrintOnPrinter>true</PrintOnPrinter><PrinterName>PDF</PrinterName><PrintFontName>DejaVu Sans</PrintFontName><PrintFontSize>10</PrintFontSize>");
+            t.EditStart(s =>
+            {
+                s.PrintOnPrinter = true;
+                s.PrinterName = "PDF";
+                s.PrintFontName = "DejaVu Sans";
+            });
 
-            Assert.Equal((int)TransReturnCode.Success, new TransEMVDLL(wd).StartBatch());
+            Assert.Equal((int)TransReturnCode.Success, t.Batch());
 
             string pdf = null;
             for (int i = 0; i < 300 && pdf == null; i++, Thread.Sleep(100))
                 pdf = Directory.GetFiles(pdfDir, "*.pdf").Except(before).FirstOrDefault();
             Assert.NotNull(pdf);
             Thread.Sleep(500);
-            ProcessStartInfo psi = new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
             string text;
-            using (Process p = Process.Start(psi))
+            using (Process p = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 text = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
             }
             File.Delete(pdf);
-            Assert.Contains("165.50", text);
+            Assert.Contains("125.50", text);
             Assert.Contains("25.00", text);
         }
     }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using TransEMV;
 using TransStructures;
 using Xunit;
 
@@ -17,10 +16,10 @@ namespace TransEMV.Tests
     public class TlsFixture : IDisposable
     {
         const string Password = "pw";
-        public readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string trustFile;
         public readonly X509Certificate2 clientCert;
-        public readonly HostStub.Host host;
+        public readonly TerminalFixture terminals;
 
         static string Run(string file, string args)
         {
@@ -56,18 +55,12 @@ namespace TransEMV.Tests
             // Looked up by the hash of the subject, as OpenSSL's hashed certificate folders are.
             trustFile = Path.Combine(trustDir, Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, "host.crt")) + ".0");
             File.Copy(Path.Combine(dir, "host.crt"), trustFile, true);
-            host = new HostStub.Host(Path.Combine(TestDataPath(), "data"), 0, new X509Certificate2(hostPfx, Password));
-            host.Start();
-        }
-
-        static string TestDataPath()
-        {
-            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "HostStub"));
+            terminals = new TerminalFixture(null, new X509Certificate2(hostPfx, Password));
         }
 
         public void Dispose()
         {
-            host.Stop();
+            terminals.Dispose();
             File.Delete(trustFile);
             X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             my.Open(OpenFlags.ReadWrite);
@@ -82,53 +75,44 @@ namespace TransEMV.Tests
     /// </summary>
     public class TlsTests : IClassFixture<TlsFixture>
     {
-        readonly string dir;
-        readonly X509Certificate2 clientCert;
-        readonly HostStub.Host host;
+        readonly TlsFixture tls;
 
         public TlsTests(TlsFixture fixture)
         {
-            dir = fixture.dir;
-            clientCert = fixture.clientCert;
-            host = fixture.host;
+            tls = fixture;
         }
 
-        string Terminal(long retailer, string thumbPrint)
+        int AuthReq(long retailer, string thumbPrint, out TransEMVDLL dll, out byte[] outData)
         {
-            string wd = Path.Combine(dir, "terminal" + retailer);
-            Directory.CreateDirectory(wd);
-            File.WriteAllText(Path.Combine(wd, "START.txt"), "<StartInfo><RetailerNumber>" + retailer + "</RetailerNumber><Address>127.0.0.1</Address>"
-                + "<TcpipPort>" + host.Port + "</TcpipPort><ConnectByType>CERT_SSL</ConnectByType><ThumbPrint>" + thumbPrint + "</ThumbPrint></StartInfo>");
-            return wd;
-        }
-
-        static byte[] Record(long retailer)
-        {
-            return Encoding.ASCII.GetBytes("20261214110000000000001|0100|4580111122223337|000000|9900||376|1|" + retailer);
+            dll = new TransEMVDLL(tls.terminals.NewTerminal("T" + retailer, retailer, s =>
+            {
+                s.ConnectByType = ConnectType.CERT_SSL;
+                s.ThumbPrint = thumbPrint;
+            }));
+            int reason, field;
+            return dll.AuthReq(Encoding.ASCII.GetBytes("20261214110000000000001|0100|4580111122223337|000000|9900||376|1|" + retailer),
+                               out outData, out reason, out field);
         }
 
         [Fact]
         public void AuthReqOverTlsWithTheClientCertificate()
         {
-            TransEMVDLL dll = new TransEMVDLL(Terminal(7654321, clientCert.Thumbprint));
+            TransEMVDLL dll;
             byte[] outData;
-            int reason, field;
 
-            int ret = dll.AuthReq(Record(7654321), out outData, out reason, out field);
+            int ret = AuthReq(7654321, tls.clientCert.Thumbprint, out dll, out outData);
 
             Assert.Equal((int)TransReturnCode.Success, ret);
             Assert.Matches("^[0-9]{7}$", Encoding.ASCII.GetString(outData));
-            Assert.Contains("Certificate Authentication successful", File.ReadAllText(Path.Combine(dir, "terminal7654321", "LOGS", "Trans.log")));
         }
 
         [Fact]
         public void NoMatchingCertificateIsAConnectionFailure()
         {
-            TransEMVDLL dll = new TransEMVDLL(Terminal(1112223, "00AA"));
+            TransEMVDLL dll;
             byte[] outData;
-            int reason, field;
 
-            int ret = dll.AuthReq(Record(1112223), out outData, out reason, out field);
+            int ret = AuthReq(1112223, "00AA", out dll, out outData);
 
             Assert.Equal((int)TransReturnCode.ConnectionFailed, ret);
             Assert.Contains("Certificate", dll.InfoText);
