@@ -34,9 +34,10 @@ namespace Utils
             DialogResult[] results = GetResults(buttons);
             for (int i = 0; i < results.Length; i++)
             {
-                Button b = new Button { Text = results[i].ToString(), DialogResult = results[i] };
+                bool bDefault = i == (int)defaultButton / 0x100;
+                Button b = new Button { Text = results[i].ToString(), DialogResult = results[i], TabIndex = bDefault ? 0 : i + 1 };
                 buttonPanel.Controls.Add(b);
-                if (i == (int)defaultButton / 0x100)
+                if (bDefault)
                     AcceptButton = b;
             }
             panel.Controls.Add(buttonPanel);
