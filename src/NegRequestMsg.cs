@@ -8,24 +8,24 @@ namespace TransStructures
     /// </summary>
     public class NegRequestMsg : TransEMVMsg
     {
-        public int Gen;
-        public int NegRestartCode;
         public int RestartCode;
         public int StartBlockNo;
         StartInfo start;
+        int gen;
+        int negRestartCode;
 
         public NegRequestMsg(int messageCode, int appMsgId, StartInfo startInfo, int gen, int negRestartCode)
             : base(messageCode, appMsgId)
         {
             start = startInfo;
-            Gen = gen;
-            NegRestartCode = negRestartCode;
+            this.gen = gen;
+            this.negRestartCode = negRestartCode;
             RestartCode = negRestartCode != 0 ? (int)NegRestart.NotFirstBlock : 0;
         }
 
         public override string ToString()
         {
-            Data = start.RetailerNumber_s + "|" + Gen + "|" + NegRestartCode + "|" + RestartCode + "|"
+            Data = start.RetailerNumber_s + "|" + gen + "|" + negRestartCode + "|" + RestartCode + "|"
                 + StartBlockNo + "|" + start.GetNegBlockValue();
             return base.ToString();
         }

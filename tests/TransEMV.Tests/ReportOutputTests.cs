@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -66,12 +65,7 @@ namespace TransEMV.Tests
                 pdf = Directory.GetFiles(pdfDir, "*.pdf").Except(before).FirstOrDefault();
             Assert.NotNull(pdf);
             Thread.Sleep(500);
-            string text;
-            using (Process p = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                text = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-            }
+            string text = TerminalFixture.Run("pdftotext", "\"" + pdf + "\" -");
             File.Delete(pdf);
             Assert.Contains("125.50", text);
             Assert.Contains("25.00", text);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -172,6 +173,21 @@ namespace TransEMV.Tests
         {
             string uid = DateTime.Now.ToString("yyyyMMddHHmmss") + Interlocked.Increment(ref uidCount).ToString("D9");
             return B64(string.Join("|", uid, "0200", pan, refund ? "200000" : "000000", amount, "", "376", "1", retailer));
+        }
+
+        /// <summary>
+        /// Runs a program and gives its output; a non-zero exit code throws.
+        /// </summary>
+        public static string Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                    throw new Exception(file + " " + args + ": " + output);
+                return output.Trim();
+            }
         }
 
         public string[] HostNeg(int gen)

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -21,23 +20,11 @@ namespace TransEMV.Tests
         public readonly X509Certificate2 clientCert;
         public readonly TerminalFixture terminals;
 
-        static string Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0)
-                    throw new Exception(file + " " + args + ": " + output);
-                return output.Trim();
-            }
-        }
-
         string MakeCertificate(string name, string commonName)
         {
             string key = Path.Combine(dir, name + ".key"), crt = Path.Combine(dir, name + ".crt"), pfx = Path.Combine(dir, name + ".pfx");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + commonName + " -keyout " + key + " -out " + crt);
-            Run("openssl", "pkcs12 -export -in " + crt + " -inkey " + key + " -out " + pfx + " -passout pass:" + Password
+            TerminalFixture.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + commonName + " -keyout " + key + " -out " + crt);
+            TerminalFixture.Run("openssl", "pkcs12 -export -in " + crt + " -inkey " + key + " -out " + pfx + " -passout pass:" + Password
                 + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             return pfx;
         }
@@ -48,12 +35,12 @@ namespace TransEMV.Tests
             string hostPfx = MakeCertificate("host", "127.0.0.1");
             string clientPfx = MakeCertificate("client", "7654321");
             clientCert = new X509Certificate2(clientPfx, Password);
-            Run("certmgr", "-add -c -p " + Password + " My " + clientPfx);
-            Run("certmgr", "-importKey -p " + Password + " My " + clientPfx);
+            TerminalFixture.Run("certmgr", "-add -c -p " + Password + " My " + clientPfx);
+            TerminalFixture.Run("certmgr", "-importKey -p " + Password + " My " + clientPfx);
             string trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
             Directory.CreateDirectory(trustDir);
             // Looked up by the hash of the subject, as OpenSSL's hashed certificate folders are.
-            trustFile = Path.Combine(trustDir, Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, "host.crt")) + ".0");
+            trustFile = Path.Combine(trustDir, TerminalFixture.Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, "host.crt")) + ".0");
             File.Copy(Path.Combine(dir, "host.crt"), trustFile, true);
             terminals = new TerminalFixture(null, new X509Certificate2(hostPfx, Password));
         }
