@@ -100,8 +100,8 @@ namespace TransEMV
 			if (!m_isDisplayWin)
 				return;
 			// No time limit here, unlike the 2-second waits above: this blocks until the form
-			// loads.
-			while (!m_transEMVForm.isLoad)
+			// is created and loads, or showing it fails.
+			while (m_isDisplayWin && (m_transEMVForm == null || !m_transEMVForm.isLoad))
 				Thread.Sleep(100);
 			if (m_isDisplayWin)
 				m_transEMVForm.StartTimer();

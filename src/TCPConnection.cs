@@ -470,8 +470,7 @@ namespace TransEMV
                     Utils.Utils.FileWriteToLog(LogObj, "Certificate Found", false);
                     certificates = new X509CertificateCollection();
                     certificates.Add(foundCertificate);
-                    ((SslStream)m_SendStream).AuthenticateAsClient(this.m_IPAddress, certificates, isAddressName ? System.Security.Authentication.SslProtocols.Tls12 
-                                                                : System.Security.Authentication.SslProtocols.Tls11, false);
+                    ((SslStream)m_SendStream).AuthenticateAsClient(this.m_IPAddress, certificates, System.Security.Authentication.SslProtocols.Tls12, false);
                     Utils.Utils.FileWriteToLog(LogObj, "Certificate Authentication successful ", false);
                     this.m_bCertOK = true;
                 }
@@ -500,10 +499,7 @@ namespace TransEMV
             {
                 return true;
             }
-            if (isAddressName)
-                return false;
-
-            return sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch;
+            return false;
         }
     }
 }

@@ -75,12 +75,13 @@ namespace TransEMV
 		
 		/// <summary>
 		/// Builds a new terminal, display and engine for every request. When installation fails,
-		/// transProcess keeps its earlier value and the failure text is logged.
+		/// transProcess is left null and the failure text is logged.
 		/// </summary>
 		void resetAll()
 		{
 			try
 			{
+				transProcess = null;
 				string WD = workingDirectory;
 				terminalData = new Terminal(WD != "" ? WD :  Cnf.WorkingDirectory, null);
 				string sRepModelStr = "";
@@ -104,6 +105,7 @@ namespace TransEMV
 		private void InitializeBackgroundWorker() 
 		{
 			Application.DoEvents();
+			isCompleted = false;
 			BackgroundWorker1 = new BackgroundWorker();
 			BackgroundWorker1.DoWork += new DoWorkEventHandler(BackgroundWorker1_DoWork);
 		    BackgroundWorker1.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWorker1_RunWorkerCompleted);
@@ -129,9 +131,15 @@ namespace TransEMV
 	    {
 			try
 			{
-				// The worker's Int32 result is unboxed here as the return code. A null result or a
-				// failed cast maps to RESULT_BAD_TRANSACTION_CODE_IN_SERVICE_DATA.
-				if (e.Result != null)
+				// The worker's Int32 result is unboxed here as the return code. An exception in the
+				// worker is logged and maps to RESULT_FAILURE_COMMUNICATION, as without the window; a
+				// null result or a failed cast maps to RESULT_BAD_TRANSACTION_CODE_IN_SERVICE_DATA.
+				if (e.Error != null)
+				{
+					Utils.Utils.FileWriteToLog(LogFile, "Error:" + e.Error.Message);
+					RetValue = TransReturnCode.RESULT_FAILURE_COMMUNICATION;
+				}
+				else if (e.Result != null)
 					RetValue = (TransReturnCode)e.Result;
 				else
 					RetValue = TransReturnCode.RESULT_BAD_TRANSACTION_CODE_IN_SERVICE_DATA;

@@ -241,6 +241,8 @@ namespace TransEMV
             lock (this)
             {
                 isClosed = true;
+                if (m_tim != null)
+                    m_tim.Stop();
             }
         }
 

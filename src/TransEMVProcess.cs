@@ -1326,9 +1326,9 @@ namespace TransEMV
 								                         EnumTransStatus.DataWaiting, true);
                             }
 
-                        // Once the input is exhausted, the checking message with the running
-                        // totals (1403) is sent. Its reply decides success.
-                        if (tranBuf == null)
+                        // Once the input is exhausted and its blocks went through, the checking
+                        // message with the running totals (1403) is sent. Its reply decides success.
+                        if (tranBuf == null && retCode == TransReturnCode.Success)
                         {
                             reqChkMsg.Header.MessageID = ++MsgID;
                             retCode = StartMsgRequest("שידור עסקאות", reqChkMsg, terminalData, ref MsgID,
@@ -1385,24 +1385,24 @@ namespace TransEMV
             }
             finally
             {
-                // Only the file source has a reader and backup writer to close. The backup file is
-                // wiped whenever the batch did not succeed.
+                // Only the file source has a reader to close. The backup writer of either source is
+                // closed, and the backup file is wiped whenever the batch did not succeed.
                 if (!m_bSendTranFlag)
                 {
                     if (cTran != null)
                         cTran.closeR();
-                    if(swBackupTran != null)
-                        swBackupTran.Close();
-                    if (!bSuccessOK && !String.IsNullOrEmpty(tranBackupName))
-                    {
-                        errBackup = "";
-                        Utils.Utils.WipeFile(tranBackupName, ref errBackup);
-                        if (!string.IsNullOrEmpty(errBackup))
-                        {
-                            Utils.Utils.FileWriteToLog(m_LogInfo, "DELETE  file error :" + errBackup, false);
-                        }
-                    }   
                 }
+                if(swBackupTran != null)
+                    swBackupTran.Close();
+                if (!bSuccessOK && !String.IsNullOrEmpty(tranBackupName))
+                {
+                    errBackup = "";
+                    Utils.Utils.WipeFile(tranBackupName, ref errBackup);
+                    if (!string.IsNullOrEmpty(errBackup))
+                    {
+                        Utils.Utils.FileWriteToLog(m_LogInfo, "DELETE  file error :" + errBackup, false);
+                    }
+                }   
             }
 
             if (bSuccessOK)
@@ -1930,7 +1930,7 @@ namespace TransEMV
 						// copied unless the remove list has its card, and FindNegCardAndRemove
 						// also drops the match so it counts once. All add records are then
 						// appended at the end.
-						negBuf = negFile.ReadNextRecord();
+						negBuf = bRcvSendAll ? negFile.ReadNextRecord() : null;
 						if(negBuf != null)
 						{
 							if(bRcvRemove && removeFile.FindNegCardAndRemove(negBuf.CardNumber)) // if card removed
@@ -2439,7 +2439,7 @@ namespace TransEMV
 				DownloadReqMsg_1801 reqMsg = new DownloadReqMsg_1801(MsgID, terminalData.Start);
 				ret = StartMsgRequest("עדכון גירסה", reqMsg, terminalData, ref MsgID, respObj, true);
 
-				if (ret == TransReturnCode.Success && respObj != null)
+				if (ret == TransReturnCode.Success && respObj.Result != null)
 				{
                     // Each listed file is requested in turn. Missing records, a bad download.xml
                     // or a failed request end the loop.
@@ -2550,6 +2550,8 @@ namespace TransEMV
                                     catch(Exception ex)
                                     {
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "Rename '" + tmpFileName + "' file failed - " + ex.Message, false);
+
+                                        return TransReturnCode.UnknownError;
                                     }
 
                                     if (!terminalData.DNDfile.WriteToDownloadFileInfo(r.File_Name, r.File_version,
@@ -2595,6 +2597,8 @@ namespace TransEMV
             }
             finally
             {
+                if (terminalData.curDownloadBW != null)
+                    terminalData.curDownloadBW.Close();
                 terminalData.curDownloadBW = null;
             }
         }
@@ -2885,7 +2889,8 @@ namespace TransEMV
 				if(m_TranFileToSend != null)
 					cTran.fileName = m_TranFileToSend;
 				
-				cTran.folderName = CurWorkDirectory;
+				// A file name with a folder of its own is read there, as SendTransactions does.
+				cTran.folderName = String.IsNullOrEmpty(Path.GetDirectoryName(cTran.fileName)) ? CurWorkDirectory : "";
 
                 if (File.Exists(cTran.folderName + cTran.fileName))
                 {

@@ -137,7 +137,7 @@ namespace HostStub
                 if (serverCert != null)
                 {
                     SslStream ssl = new SslStream(s, false, (o, cert, chain, errors) => cert != null);
-                    ssl.AuthenticateAsServer(serverCert, true, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
+                    ssl.AuthenticateAsServer(serverCert, true, SslProtocols.Tls12, false);
                     s = ssl;
                 }
                 Connection conn = new Connection();

@@ -31,6 +31,25 @@ namespace TransEMV.Tests
         }
 
         [Fact]
+        public void StartThatNoLongerReadsAfterAGoodCallIsACommunicationFailure()
+        {
+            using (TerminalFixture t = new TerminalFixture())
+            {
+                byte[] record = System.Convert.FromBase64String(TerminalFixture.Record("4580111122223337", 9900));
+                byte[] outData;
+                int reasonCode, fieldInErr;
+                TransEMVDLL dll = new TransEMVDLL(t.Dir);
+                Assert.Equal(0, dll.AuthReq(record, out outData, out reasonCode, out fieldInErr));
+                File.WriteAllText(t.P("START.txt"), "not a START");
+                t.ClearLog();
+
+                Assert.Equal((int)TransReturnCode.RESULT_FAILURE_COMMUNICATION, dll.AuthReq(record, out outData, out reasonCode, out fieldInErr));
+
+                Assert.Empty(t.Log());
+            }
+        }
+
+        [Fact]
         public void ClosedPortGivesConnectionFailedAndLogsIt()
         {
             string wd = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using ModelInsideData;
 using TransEMV;
@@ -145,6 +146,23 @@ namespace TransEMV.Tests
         }
 
         [Fact]
+        public void ProgressWindowTimerStartedBeforeTheWindowExistsStartsOnceItLoads()
+        {
+            DisplayProc display = new DisplayProc(1);
+            Thread window = new Thread(() =>
+            {
+                Thread.Sleep(300);
+                display.ShowDialog();
+            });
+            window.Start();
+
+            display.StartTimer();
+
+            display.CloseDialog();
+            Assert.True(window.Join(10000));
+        }
+
+        [Fact]
         public void SessionArgumentFetchesThatSessionsReportAndSendsNothing()
         {
             using (F t = new F())
@@ -242,6 +260,25 @@ namespace TransEMV.Tests
                 Assert.True(File.Exists(t.P("tran.txt")));
                 Assert.DoesNotContain(t.Log(), l => l.StartsWith("1403"));
                 Assert.Equal(0, t.Data.FileNumber);
+            }
+        }
+
+        [Fact]
+        public void ChangedRetailerWithATranFileElsewhereStopsAndKeepsTheTerminalsData()
+        {
+            using (F t = new F())
+            {
+                t.Install();
+                string file = Path.Combine(t.Root, "pending.txt");
+                File.WriteAllLines(file, new[] { F.Record(Card1, 1000) });
+                t.EditStart(s => s.RetailerNumber = 7654321);
+                t.ClearLog();
+
+                Assert.NotEqual(0, new TransEMVDLL(t.Dir).StartBatch(file));
+
+                Assert.Equal(F.Retailer, t.Jenr.Retailer);
+                Assert.True(File.Exists(file));
+                Assert.Empty(t.Log());
             }
         }
 

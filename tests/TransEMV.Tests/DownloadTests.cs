@@ -82,5 +82,22 @@ namespace TransEMV.Tests
                 Assert.Equal("1.0.2", (string)Recorded(t).Attribute("Version"));
             }
         }
+
+        [Fact]
+        public void NewVersionThatCannotReplaceTheInstalledFileIsNotRecorded()
+        {
+            using (F t = new F())
+            {
+                t.Install();
+                NewVersion(t);
+                // In the installed file's place, a folder: the old file can't be deleted.
+                File.Delete(t.P("terminal.cfg"));
+                Directory.CreateDirectory(t.P("terminal.cfg"));
+
+                Assert.NotEqual(0, t.Batch());
+
+                Assert.Equal("1.0.1", (string)Recorded(t).Attribute("Version"));
+            }
+        }
     }
 }

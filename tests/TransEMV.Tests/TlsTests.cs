@@ -16,9 +16,13 @@ namespace TransEMV.Tests
     {
         const string Password = "pw";
         readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        readonly string trustFile;
+        readonly string trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
         public readonly X509Certificate2 clientCert;
         public readonly TerminalFixture terminals;
+        /// <summary>
+        /// A host whose trusted certificate is issued to another name than the address it is reached by.
+        /// </summary>
+        public readonly TerminalFixture otherName;
 
         string MakeCertificate(string name, string commonName)
         {
@@ -29,6 +33,12 @@ namespace TransEMV.Tests
             return pfx;
         }
 
+        // Looked up by the hash of the subject, as OpenSSL's hashed certificate folders are.
+        string TrustFile(string name)
+        {
+            return Path.Combine(trustDir, TerminalFixture.Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, name + ".crt")) + ".0");
+        }
+
         public TlsFixture()
         {
             Directory.CreateDirectory(dir);
@@ -37,18 +47,20 @@ namespace TransEMV.Tests
             clientCert = new X509Certificate2(clientPfx, Password);
             TerminalFixture.Run("certmgr", "-add -c -p " + Password + " My " + clientPfx);
             TerminalFixture.Run("certmgr", "-importKey -p " + Password + " My " + clientPfx);
-            string trustDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            string otherPfx = MakeCertificate("other", "host.example");
             Directory.CreateDirectory(trustDir);
-            // Looked up by the hash of the subject, as OpenSSL's hashed certificate folders are.
-            trustFile = Path.Combine(trustDir, TerminalFixture.Run("openssl", "x509 -hash -noout -in " + Path.Combine(dir, "host.crt")) + ".0");
-            File.Copy(Path.Combine(dir, "host.crt"), trustFile, true);
+            File.Copy(Path.Combine(dir, "host.crt"), TrustFile("host"), true);
+            File.Copy(Path.Combine(dir, "other.crt"), TrustFile("other"), true);
             terminals = new TerminalFixture(null, new X509Certificate2(hostPfx, Password));
+            otherName = new TerminalFixture(null, new X509Certificate2(otherPfx, Password));
         }
 
         public void Dispose()
         {
             terminals.Dispose();
-            File.Delete(trustFile);
+            otherName.Dispose();
+            File.Delete(TrustFile("host"));
+            File.Delete(TrustFile("other"));
             X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             my.Open(OpenFlags.ReadWrite);
             my.Remove(clientCert);
@@ -69,9 +81,10 @@ namespace TransEMV.Tests
             tls = fixture;
         }
 
-        int AuthReq(long retailer, string thumbPrint, out TransEMVDLL dll, out byte[] outData)
+        int AuthReq(long retailer, string thumbPrint, out TransEMVDLL dll, out byte[] outData, TerminalFixture host = null)
         {
-            dll = new TransEMVDLL(tls.terminals.NewTerminal("T" + retailer, retailer, s =>
+            host = host ?? tls.terminals;
+            dll = new TransEMVDLL(host.NewTerminal("T" + retailer, retailer, s =>
             {
                 s.ConnectByType = ConnectType.CERT_SSL;
                 s.ThumbPrint = thumbPrint;
@@ -103,6 +116,18 @@ namespace TransEMV.Tests
 
             Assert.Equal((int)TransReturnCode.ConnectionFailed, ret);
             Assert.Contains("Certificate", dll.InfoText);
+        }
+
+        [Fact]
+        public void HostCertificateIssuedToAnotherNameIsRefused()
+        {
+            TransEMVDLL dll;
+            byte[] outData;
+
+            int ret = AuthReq(7654321, tls.clientCert.Thumbprint, out dll, out outData, tls.otherName);
+
+            Assert.Equal((int)TransReturnCode.ConnectionFailed, ret);
+            Assert.Empty(tls.otherName.Log());
         }
     }
 }
