@@ -215,9 +215,8 @@ namespace TransEMV
             string sMsgBuff = RequestMsg.ToLogString();
             if (sMsgBuff != "")
                 Utils.Utils.FileWriteToLog(LogObj, sMsgBuff, true);
-            System.Text.Encoding ascii = System.Text.Encoding.UTF8;
 
-            byte[] sendBytes = ascii.GetBytes(sMsg);
+            byte[] sendBytes = Encoding.UTF8.GetBytes(sMsg);
             
             try
             {
@@ -269,7 +268,7 @@ namespace TransEMV
             TransEMVMsg rMsg = null;
 
             int cRead = -1;
-            int totle_bytes_read = 0;
+            int total_bytes_read = 0;
 
             bool bDisconnect = false;
             bool bReset = false;
@@ -289,7 +288,7 @@ namespace TransEMV
                         cRead = -1;
                         m_readComplete = false;
                         
-                        IAsyncResult readResult = m_SendStream.BeginRead(recBuf, totle_bytes_read, iHeaderLen - totle_bytes_read, new AsyncCallback(ReadComplete), null);
+                        IAsyncResult readResult = m_SendStream.BeginRead(recBuf, total_bytes_read, iHeaderLen - total_bytes_read, new AsyncCallback(ReadComplete), null);
                                                 
                         while (!m_readComplete && StartTimePoint.AddMilliseconds(Cnf.ReceiveTimeOut) > DateTime.Now 
                             && !m_DisplayForm.isClosedByUser())
@@ -303,7 +302,7 @@ namespace TransEMV
                                 cRead = m_SendStream.EndRead(readResult);
 
                             if (cRead != -1)
-                                totle_bytes_read += cRead;
+                                total_bytes_read += cRead;
                         }
 
                     }
@@ -326,11 +325,11 @@ namespace TransEMV
                     }
 
 
-                    if (totle_bytes_read == iHeaderLen)
+                    if (total_bytes_read == iHeaderLen)
                     {
                         if (bFirst)
                         {
-                            sData = Encoding.GetEncoding(Cnf.ReceiveEncoding).GetString(recBuf, 0, totle_bytes_read);
+                            sData = Encoding.GetEncoding(Cnf.ReceiveEncoding).GetString(recBuf, 0, total_bytes_read);
                             Utils.Utils.FileWriteToLog(LogObj, "<GET>" + sData, false);
 
                             if (TransHdr.IsMatch(sData))
@@ -343,7 +342,7 @@ namespace TransEMV
                                 iHeaderLen += rHdr.BodyLength;
                                 bFirst = false;
 
-                                cRead = totle_bytes_read;
+                                cRead = total_bytes_read;
                                 byte[] tmpb = new byte[iHeaderLen];
                                 Array.Copy(recBuf, tmpb, recBuf.Length);
                                 recBuf = new byte[iHeaderLen];
@@ -401,7 +400,7 @@ namespace TransEMV
                             return rMsg;
                         }
                     }
-                } while (totle_bytes_read < iHeaderLen && 
+                } while (total_bytes_read < iHeaderLen && 
                       (StartTimePoint.AddMilliseconds(Cnf.ReceiveTimeOut) > DateTime.Now | bReset && !m_DisplayForm.isClosedByUser()));
 
                 if (m_DisplayForm.isClosedByUser())
@@ -410,7 +409,7 @@ namespace TransEMV
                     return null;
                 }
 
-                if (totle_bytes_read < iHeaderLen)
+                if (total_bytes_read < iHeaderLen)
                 {
                     throw new CHostException(ConnectError.ReceiveTimeout, "Receive TimeOut");
                 }

@@ -352,15 +352,15 @@ namespace TransEMV {
             string err = "";
             if (this.bllParammClalim == null) this.bllParammClalim = new BLL.ParammClalim();
 
-            Model.ParammClalimInfo paramClaim = null;
-            try { paramClaim = bllParammClalim.GetParammClalim(ref err, this.WorkingDirectory); }
+            Model.ParammClalimInfo paramClalim = null;
+            try { paramClalim = bllParammClalim.GetParammClalim(ref err, this.WorkingDirectory); }
             catch
             {
                 if (logInfo != null)
                     Utils.Utils.FileWriteToLog(logInfo, "Get data from ParammClalim file failed with error: " + err, true);
             }
 
-            return paramClaim;
+            return paramClalim;
         }
 
 

@@ -19,11 +19,11 @@ namespace TransEMV
 		public bool IsExist;
 		public int ind ;
 		
-		long m_RavSapakReatailer;
+		long m_RavSapakRetailer;
 		public long RavSapakRetailer
 		{
-			get { return m_RavSapakReatailer; }
-			set { m_RavSapakReatailer = value; }
+			get { return m_RavSapakRetailer; }
+			set { m_RavSapakRetailer = value; }
 		}
 		
 		IList<string> errDirectoriesList;

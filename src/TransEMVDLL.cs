@@ -84,11 +84,11 @@ namespace TransEMV
 				transProcess = null;
 				string WD = workingDirectory;
 				terminalData = new Terminal(WD != "" ? WD :  Cnf.WorkingDirectory, null);
-				string sRepModelStr = "";
+				string sErrTrace = "";
 	            string sErrMsg;
-				if (!terminalData.InstallTerminal(null, out sRepModelStr, out sErrMsg, true))
+				if (!terminalData.InstallTerminal(null, out sErrTrace, out sErrMsg, true))
 				{
-					m_InfoText = sRepModelStr;
+					m_InfoText = sErrTrace;
 					Utils.Utils.FileWriteToLog(LogFile, m_InfoText);
 					return;
 				}

@@ -1011,7 +1011,7 @@ namespace TransEMV
             EmvTran.clsTran cTran = null;
             long sessionNumToBack = 0;
             string[] tranArr = null;
-            string masking = "";
+            string tranFolder = "";
             StreamWriter swBackupTran = null;
             String tranBackupName = "";
             string errBackup = "";
@@ -1042,20 +1042,20 @@ namespace TransEMV
 						if(m_TranFileToSend != null)
 						{
 							try{
-								masking = "";
+								tranFolder = "";
                                 
 								cTran.fileName = Path.GetFileName(m_TranFileToSend);
-                                masking = Path.GetDirectoryName(m_TranFileToSend);
-                                if (String.IsNullOrEmpty(masking))
+                                tranFolder = Path.GetDirectoryName(m_TranFileToSend);
+                                if (String.IsNullOrEmpty(tranFolder))
                                 {
-                                    masking = CurWorkDirectory;
+                                    tranFolder = CurWorkDirectory;
                                 }
-                                else if (masking.Substring(masking.Length - 1, 1) != "\\")
+                                else if (tranFolder.Substring(tranFolder.Length - 1, 1) != "\\")
                                 {
-                                    masking += "\\";
+                                    tranFolder += "\\";
                                 }
 
-                                cTran.folderName = masking;
+                                cTran.folderName = tranFolder;
 							}catch
 							{
 								cTran.fileName = m_TranFileToSend;
@@ -1200,19 +1200,19 @@ namespace TransEMV
                             noMoreTransaction = (tranBuf == null);
                             if (readRetVal < 0)
                             {
-                    			string masking1 = "";
-                    			string masking2 = "";
+                    			string sExceptionText = "";
+                    			string sUIDText = "";
                                 if (!String.IsNullOrEmpty(cTran.sException))
                                 {
-                                    masking1 = " Exception: " + cTran.sException;
+                                    sExceptionText = " Exception: " + cTran.sException;
                                 }
                                 if(curTran != "")
                                 {
-                                    masking2 = " UID:" + Utils.Utils.GetStringFromBase64(curTran,0,23);
+                                    sUIDText = " UID:" + Utils.Utils.GetStringFromBase64(curTran,0,23);
                                 }
                                 
-                            	Utils.Utils.FileWriteToLog(m_LogInfo, "Get transaction record(" + (tranPtr + 1) + ")" + masking2 + " failed, return code:"
-                                                 + readRetVal + masking1,false);
+                            	Utils.Utils.FileWriteToLog(m_LogInfo, "Get transaction record(" + (tranPtr + 1) + ")" + sUIDText + " failed, return code:"
+                                                 + readRetVal + sExceptionText,false);
                                 EditResumeFailed("רשומת תנועה לא תקינה");
 
                                 // A bad record stops a local run. Under the web service it is
@@ -2606,7 +2606,7 @@ namespace TransEMV
         public void CheckNecessaryFiles(ref Terminal terminalData)
         {
             string s = "";
-            FieldInfo jenir = null;
+            FieldInfo jenrField = null;
             bool bBuildJenr = false;
             foreach (MsgDetails m in TransHdrBody.AppCode)
             {
@@ -2634,11 +2634,11 @@ namespace TransEMV
 						}
 						else
 						{
-							jenir = typeof(JENRInfo).GetField(s);
-							if(jenir.FieldType == typeof(DateTime))
-								terminalData.SetJenrByField(jenir.Name, DateTime.MinValue);
-							else if(jenir.FieldType == typeof(int))
-								terminalData.SetJenrByField(jenir.Name, 0);
+							jenrField = typeof(JENRInfo).GetField(s);
+							if(jenrField.FieldType == typeof(DateTime))
+								terminalData.SetJenrByField(jenrField.Name, DateTime.MinValue);
+							else if(jenrField.FieldType == typeof(int))
+								terminalData.SetJenrByField(jenrField.Name, 0);
 						}
                         bBuildJenr = true;
                     }
