@@ -309,7 +309,7 @@ namespace TransEMV
                     catch (IOException io)
                     {
                         SocketException socketEx = io.InnerException as SocketException;
-                        if( socketEx == null || socketEx.ErrorCode != 10060)
+                        if( socketEx == null || socketEx.ErrorCode != (int)SocketError.TimedOut)
                             throw new CHostException(ConnectError.ReceiveFailed,
                                 "Error on read data :" + io.Message);
                     }

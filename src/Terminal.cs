@@ -157,35 +157,35 @@ namespace TransEMV {
             int manpik = 0;
             int pos = -1;
             switch (AppMsgId) {
-                case 1059: 
+                case (int)AppMsgID.TkefimFutureManpik3: 
                     manpik = 3; 
                     pos = 0;
                     break;
-                case 1060: 
+                case (int)AppMsgID.TkefimFutureManpik4: 
                     manpik = 4;
                     pos = 1;
                     break;
-                case 1061:
+                case (int)AppMsgID.TkefimFutureManpik5:
                     manpik = 5;
                     pos = 2;
                     break;
-                case 1062: 
+                case (int)AppMsgID.TkefimFutureManpik7: 
                     manpik = 7; 
                     pos = 3;
                     break;
-                case 1063: 
+                case (int)AppMsgID.TkefimFutureManpik8: 
                     manpik = 8; 
                     pos = 4;
                     break;
-                case 1064: 
+                case (int)AppMsgID.TkefimFutureManpik9: 
                     manpik = 9; 
                     pos = 5;
                     break;
-                case 1065: 
+                case (int)AppMsgID.TkefimFutureManpik10: 
                     manpik = 10; 
                     pos = 6;
                     break;
-                case 1066: 
+                case (int)AppMsgID.TkefimFutureManpik11: 
                     manpik = 11; 
                     pos = 7;
                     break;

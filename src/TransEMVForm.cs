@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Threading;
+using TransStructures;
 
 namespace TransEMV
 {
@@ -89,7 +90,7 @@ namespace TransEMV
                     }
                     switch (LineNum)
                     {
-                        case 0:    //DisplayTerminal
+                        case EnumTransStatus.ApplicationStart:    //DisplayTerminal
                             if (DisplayTerminal.InvokeRequired)
                             {
                                 bInvokeRequired = true;
@@ -100,7 +101,7 @@ namespace TransEMV
                                 }));
                             }
                             break;
-                        case 1:       //DisplayMsg
+                        case EnumTransStatus.WaitingForConnection:       //DisplayMsg
                             if (DisplayProccessMsg.InvokeRequired && DisplayMsgCode.InvokeRequired && DisplayMsgBlock.InvokeRequired)
                             {
                                 bInvokeRequired = true;
@@ -131,7 +132,7 @@ namespace TransEMV
                                 }
                             }
                             break;
-                        case 11:       //DisplayMsgCode
+                        case EnumTransStatus.DataWaiting:       //DisplayMsgCode
                             if (DisplayMsgCode.InvokeRequired)
                             {
                                 bInvokeRequired = true;
@@ -143,7 +144,7 @@ namespace TransEMV
                                 }));
                             }
                             break;
-                        case 12:       //DisplayMsgBlock
+                        case EnumTransStatus.BlockPassedSuccessfully:       //DisplayMsgBlock
                             if (DisplayMsgBlock.InvokeRequired)
                             {
                                 bInvokeRequired = true;
@@ -155,7 +156,7 @@ namespace TransEMV
                                 }));
                             }
                             break;
-                        case 2:       //DisplayFinalMsg
+                        case EnumTransStatus.ErrOccurInTrans:       //DisplayFinalMsg
                             if (DisplayFinalMsg.InvokeRequired)
                             {
                                 bInvokeRequired = true;

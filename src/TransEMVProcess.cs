@@ -291,20 +291,20 @@ namespace TransEMV
                 return true;
             
 
-            if (RspMsg.HeaderBody.AppMsgId != 9000)
+            if (RspMsg.HeaderBody.AppMsgId != (int)AppMsgID.OkResponse)
             {                           
 	            MaskingData = "מתקבל מסר - " + RspMsg.HeaderBody.AppMsgId.ToString();
 
 	            m_DisplayForm.DisplayMsg(MaskingData,EnumTransStatus.DataWaiting,true);
             
-                if (RspMsg.HeaderBody.AppMsgId == 1804)
+                if (RspMsg.HeaderBody.AppMsgId == (int)AppMsgID.DownloadFileReply)
                     MaskingData += "cc";
             }
 
 
             // Compressed bodies are inflated to UTF-8 text before parsing. Message code 1600 is
             // left as received.
-            if (RspMsg.HeaderBody.Compressed && RspMsg.Header.MessageCode != 1600)
+            if (RspMsg.HeaderBody.Compressed && RspMsg.Header.MessageCode != (int)MessageCodeType.GetPinPad)
             {
                 RspMsg.Data = Encoding.UTF8.GetString(Utils.Utils.CompressedStringToBytes(RspMsg.Data));
             }
@@ -472,18 +472,18 @@ namespace TransEMV
                             {
                                 Utils.Utils.FileWriteToLog(m_LogInfo, "HERE!!!!! : " + ex.Message,true);
                             }
-                            // The first block decides the restart code that is stored in JENR: 1
-                            // full list, 2 removes, 3 adds. It is saved at once so an interrupted
+                            // The first block decides the restart code that is stored in JENR: the
+                            // full list, removes or adds. It is saved at once so an interrupted
                             // run can resume the same kind of download. NegReq maps these values
                             // back to the same message ids.
                             if (terminalData.ReceiveBlock == 1)
                             {
                                 if (RspMsg.MsgDtl.AppCode == AppMsgID.SendBlackList)
-                                    terminalData.Jenr.NegRestartCode = 1;
+                                    terminalData.Jenr.NegRestartCode = (int)NegRestart.All;
                                 else if (RspMsg.MsgDtl.AppCode == AppMsgID.SendRemove)
-                                    terminalData.Jenr.NegRestartCode = 2;
+                                    terminalData.Jenr.NegRestartCode = (int)NegRestart.RemoveUpdate;
                                 else if (RspMsg.MsgDtl.AppCode == AppMsgID.SendAdd)
-                                    terminalData.Jenr.NegRestartCode = 3;
+                                    terminalData.Jenr.NegRestartCode = (int)NegRestart.AddUpdate;
 
                                 if (!UpdateJenr(terminalData))
                                     return false;
@@ -521,7 +521,7 @@ namespace TransEMV
                                     // SetJenrTkefimFutureManpik by id; all others set the JENR
                                     // field named in UpdateData. CheckNecessaryFiles uses the same
                                     // range.
-                                    if (RspMsg.HeaderBody.AppMsgId >= 1059 && RspMsg.HeaderBody.AppMsgId <= 1066)
+                                    if (RspMsg.HeaderBody.AppMsgId >= (int)AppMsgID.TkefimFutureManpik3 && RspMsg.HeaderBody.AppMsgId <= (int)AppMsgID.TkefimFutureManpik11)
 								    {
 									    terminalData.SetJenrTkefimFutureManpik(RspMsg.HeaderBody.AppMsgId, fValue);					
 								    }
@@ -534,7 +534,7 @@ namespace TransEMV
 							    // the terminal, it can set the system clock, and it can cancel a
 							    // stale blacklist restart.
 							    if (msg != null 
-                                    && RspMsg.HeaderBody.AppMsgId == 1002
+                                    && RspMsg.HeaderBody.AppMsgId == (int)AppMsgID.DynamicMishudarMasof
 							        && typeof(DynamicMishudarMasofInfo) == msg.GetType())
 							    {
 							        terminalData.DynamicMishudarMasof = (DynamicMishudarMasofInfo)msg;
@@ -588,9 +588,9 @@ namespace TransEMV
 				    if(msg != null)
 				    {
 					    objRsp = msg;
-					    // Only update types 1 and 2 carry file data. Other types store nothing and
+					    // Only new and partial updates carry file data. Other types store nothing and
 					    // end the method with an empty file name.
-					    if (msg.UpdateType == 1 || msg.UpdateType == 2)
+					    if (msg.UpdateType == (int)Download_1804_UpdateType.New || msg.UpdateType == (int)Download_1804_UpdateType.Partial)
 					    {
                             m_DisplayForm.DisplayMsg("בלוק - " + msg.BlockNumber.ToString(), EnumTransStatus.BlockPassedSuccessfully, true);
                             if (!bFirst)
@@ -815,7 +815,7 @@ namespace TransEMV
                                 EditResumeFailed(rcText+"("+RspMsg.HeaderBody.Reason.ToString()+")");
                                 terminalData.DetailsErrDump = rcText;
                             }
-                            if (RspMsg.HeaderBody.Reason == 1)
+                            if (RspMsg.HeaderBody.Reason == (int)ReasonCodeTypes.TERMINAL_DATA_RESET)
                             {
                                 terminalData.ResetJenr();
                                 terminalData.ResetData();
@@ -1755,11 +1755,11 @@ namespace TransEMV
                 if (terminalData.Jenr.NegRestartCode != 0)
                 {
                     MsgDetails mDtl = null;
-                    if (terminalData.Jenr.NegRestartCode == 1)
+                    if (terminalData.Jenr.NegRestartCode == (int)NegRestart.All)
                         mDtl = TransHdrBody.MsgDetailsFindByMsgID(AppMsgID.SendBlackList);
-                    else if (terminalData.Jenr.NegRestartCode == 2)
+                    else if (terminalData.Jenr.NegRestartCode == (int)NegRestart.RemoveUpdate)
                         mDtl = TransHdrBody.MsgDetailsFindByMsgID(AppMsgID.SendRemove);
-                    else if (terminalData.Jenr.NegRestartCode == 3)
+                    else if (terminalData.Jenr.NegRestartCode == (int)NegRestart.AddUpdate)
                         mDtl = TransHdrBody.MsgDetailsFindByMsgID(AppMsgID.SendAdd);
 
                     // Resume point for an interrupted blacklist download. The blocks already on
@@ -2628,7 +2628,7 @@ namespace TransEMV
                     
                     if (s != "" && !File.Exists(file) && !bBuildJenr)
                     {
-						if((int)m.AppCode >= 1059 && (int)m.AppCode <= 1066)
+						if(m.AppCode >= AppMsgID.TkefimFutureManpik3 && m.AppCode <= AppMsgID.TkefimFutureManpik11)
 						{
 							terminalData.SetJenrTkefimFutureManpik((int)m.AppCode, DateTime.MinValue);					
 						}
@@ -3155,7 +3155,7 @@ namespace TransEMV
 
                 // The lock file prevents two batches in one folder. If it is held, a duplicate run
                 // (no file updates) is allowed when configured with a transaction string.
-                // Otherwise the operator is asked. A timed-out dialog, returned as 0, counts as
+                // Otherwise the operator is asked. A timed-out dialog, returned as None, counts as
                 // yes; under the web service the code only waits and then continues without the
                 // lock.
                 lockApp = new LockApp(CurWorkDirectory + BATCH_FILE_LOCK,Cnf.TransLockDeleteExpire);
@@ -3186,7 +3186,7 @@ namespace TransEMV
 									mbb, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button2);
 							if(
 							    dr == System.Windows.Forms.DialogResult.Yes
-							    || dr == 0)
+							    || dr == DialogResult.None)
 							    bLock = true;
 							if(!bLock)
 	                        {

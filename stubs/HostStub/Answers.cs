@@ -83,7 +83,7 @@ namespace HostStub
             for (int i = 0; i < Math.Min(dates.Length, 8); i++)
             {
                 if (dates[i].Length == 8 && Digits(dates[i]) && string.CompareOrdinal(dates[i], f[3 + i]) > 0)
-                    r.Add(Text((AppMsgID)(1059 + i), dates[i]));
+                    r.Add(Text(AppMsgID.TkefimFutureManpik3 + i, dates[i]));
             }
             r.Add(Ok());
             return r.ToArray();
@@ -232,7 +232,7 @@ namespace HostStub
                 string path = Path.Combine(dataFolder, names[i]);
                 string hash = File.Exists(path) ? Hash(SHA1.Create(), File.ReadAllBytes(path)) : null;
                 if (hash != null && !hash.Equals(f.Length > i + 1 ? f[i + 1] : "", StringComparison.OrdinalIgnoreCase))
-                    r.Add(Text((AppMsgID)(1601 + i), hash + "|" + File.ReadAllText(path)));
+                    r.Add(Text(AppMsgID.GetPinPadParams + i, hash + "|" + File.ReadAllText(path)));
             }
             r.Add(Ok());
             return r.ToArray();

@@ -184,7 +184,7 @@ namespace HostStub
                 return conn.Pending.Count > 0 ? conn.Pending.Dequeue() : Ok();
             }
             string text = Encoding.UTF8.GetString(data);
-            string line = id.ToString("D4") + " " + (id == 1402 || id == 2001 ? data.Length + " bytes" : text);
+            string line = id.ToString("D4") + " " + (id == (int)AppMsgID.Transaction_1402 || id == (int)AppMsgID.AuthReq ? data.Length + " bytes" : text);
             lock (Log)
                 Log.Add(line);
             Say("<- " + hdr.MessageCode + " " + line);
