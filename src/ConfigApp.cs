@@ -164,7 +164,7 @@ public class ConfigApp
                 string sPara = ConfigurationManager.AppSettings["DuplicateTransmit"];
                 if (!string.IsNullOrEmpty(sPara))
                 {
-                    this.DuplicateTransmit = (sPara.ToUpper() == "TRUE") ? true : false;
+                    this.DuplicateTransmit = sPara.ToUpper() == "TRUE";
                 }
             }
             catch
@@ -202,7 +202,7 @@ public class ConfigApp
             try
             {
                 string sPara = ConfigurationManager.AppSettings["WriteTransLog"];
-                if (!string.IsNullOrEmpty(sPara)) this.WriteTransLog = (sPara.ToUpper() == "TRUE") ? true : false;
+                if (!string.IsNullOrEmpty(sPara)) this.WriteTransLog = sPara.ToUpper() == "TRUE";
             }
             catch { this.WriteTransLog = true; }
         }

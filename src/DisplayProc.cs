@@ -23,7 +23,7 @@ namespace TransEMV
 		public DisplayProc(int display)
 		{
 			// Only display == 1 shows the window; any other value runs silently.
-			m_isDisplayWin = (display == 1 ? true : false);
+			m_isDisplayWin = display == 1;
 			if (m_isDisplayWin && bFirst)
 			{
 				try
@@ -111,7 +111,7 @@ namespace TransEMV
 		{
 			if (!m_isDisplayWin)
 				return null;
-			return (IWin32Window)m_transEMVForm;
+			return m_transEMVForm;
 		}
 		
 		public void CloseDialog()

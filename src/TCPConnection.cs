@@ -81,10 +81,7 @@ namespace TransEMV
         {
             get
             {                
-                if (System.Text.RegularExpressions.Regex.Matches(this.m_IPAddress, @"[a-zA-Z]").Count > 0)
-                    return true;
-                else
-                    return false;
+                return System.Text.RegularExpressions.Regex.Matches(this.m_IPAddress, @"[a-zA-Z]").Count > 0;
             }
         }
 
@@ -393,7 +390,7 @@ namespace TransEMV
                                 if (rMsg != null)
                                     sReasonCode = ", Reason Code: " + rMsg.HeaderBody.Reason;
 
-                                Utils.Utils.FileWriteToLog(LogObj, "Receive Error: " + rHdr.Error.ToString() + sReasonCode, true);
+                                Utils.Utils.FileWriteToLog(LogObj, "Receive Error: " + rHdr.Error + sReasonCode, true);
                                 Disconnect(true, false, RequestMsg);
                             }
 
@@ -438,7 +435,7 @@ namespace TransEMV
                 currUserStore.Open(OpenFlags.OpenExistingOnly);
                 for (int j = 0; j < currUserStore.Certificates.Count; j++)
                 {
-                    if (currUserStore.Certificates[j].Thumbprint.ToString().ToUpper().Equals(m_Thumb.ToUpper()) && ExistsThumb)
+                    if (currUserStore.Certificates[j].Thumbprint.ToUpper().Equals(m_Thumb.ToUpper()) && ExistsThumb)
                         foundCertificate = currUserStore.Certificates[j];
                     else if (currUserStore.Certificates[j].GetNameInfo(X509NameType.SimpleName, false) == m_issuedTo
                         && !string.IsNullOrEmpty(m_issuedTo))
@@ -452,7 +449,7 @@ namespace TransEMV
                     localMachineStore.Open(OpenFlags.OpenExistingOnly);
                     for (int i = 0; i < localMachineStore.Certificates.Count; i++)
                     {
-                        if (localMachineStore.Certificates[i].Thumbprint.ToString().ToUpper().Equals(m_Thumb.ToUpper()) && ExistsThumb)
+                        if (localMachineStore.Certificates[i].Thumbprint.ToUpper().Equals(m_Thumb.ToUpper()) && ExistsThumb)
                             foundCertificate = localMachineStore.Certificates[i];
                         else if (localMachineStore.Certificates[i].GetNameInfo(X509NameType.SimpleName, false) == m_issuedTo
                             && !string.IsNullOrEmpty(m_issuedTo))

@@ -129,7 +129,7 @@ namespace TransEMV {
         }
 
         private bool ReadJENRData(LogInfo logInfo) {
-            //STAGE04 - Read ID from Terminal File
+            // Read ID from Terminal File
             try {
                 if (bllJENR == null) bllJENR = new BLL.JENR();
                 string err = "";

@@ -95,7 +95,7 @@ namespace TransEMV
 				if (tranPtr.IsExist)
 					tranPtr.RavSapakRetailer = terminalData.Start.RetailerNumber;
 				// A window appears only with DynamicPrint on and not running under WS.
-				displayProc = new DisplayProc(!(terminalData.Start.DynamicPrint && !bRunByWS) ? 0 : 1);
+				displayProc = new DisplayProc(terminalData.Start.DynamicPrint && !bRunByWS ? 1 : 0);
 				transProcess = new TransEMVProcess(displayProc, tranPtr, WD, downloadDirectory, m_logInfo, Cnf);
 			}
 			catch (Exception ex) {
@@ -118,12 +118,12 @@ namespace TransEMV
 			if (e.Argument.GetType() == typeof(AuthorizationRequest))
 			{
 				AuthorizationRequest AuthRequest = (AuthorizationRequest)e.Argument;
-		    	e.Result = (Int32)AuthRequest.AuthReq();
+		    	e.Result = AuthRequest.AuthReq();
 			}
 			else if (e.Argument.GetType() == typeof(StartBatchRequest))
 			{
 				StartBatchRequest StartBatRequest = (StartBatchRequest)e.Argument;
-		    	e.Result = (Int32)StartBatRequest.StartBatch();
+		    	e.Result = StartBatRequest.StartBatch();
 			}
 		}
 

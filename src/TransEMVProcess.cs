@@ -1486,7 +1486,7 @@ namespace TransEMV
                     }
                     catch (Exception ex)
                     {
-                        Utils.Utils.FileWriteToLog(m_LogInfo, "Delete OLD Tran File Failed : " + ex.Message + "", false);
+                        Utils.Utils.FileWriteToLog(m_LogInfo, "Delete OLD Tran File Failed : " + ex.Message, false);
                     }
                 }
                 else
@@ -3173,7 +3173,6 @@ namespace TransEMV
 	                    Utils.Utils.FileWriteToLog(m_LogInfo, "Create '"+CurWorkDirectory +BATCH_FILE_LOCK+
 	                                    "' file failed - "+ tLErr, false);
 	
-						MessageBoxButtons mbb = MessageBoxButtons.YesNo;
 						string msg = "קובץ '<FN>' קיים,\r\n יתכן ותוכנית שידור הופעלה יותר מפעם אחת".Replace("<FN>", CurWorkDirectory +BATCH_FILE_LOCK);
 						if(bRunByWS)
 						{
@@ -3183,9 +3182,9 @@ namespace TransEMV
 						{
                             DialogResult dr = Utils.AutoClosingMessageBox.Show(null, msg + ", האם ברצונך להמשיך?",
                                                                    "תקשורת שב\"א", terminalData.Start.MsgBxTimeOut,
-									mbb, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button2);
+									MessageBoxButtons.YesNo, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button2);
 							if(
-							    dr == System.Windows.Forms.DialogResult.Yes
+							    dr == DialogResult.Yes
 							    || dr == DialogResult.None)
 							    bLock = true;
 							if(!bLock)
@@ -3366,7 +3365,7 @@ namespace TransEMV
 
                 // The lock is released here and again in finally; it is set to null here so the
                 // second release is skipped.
-                if ((object)lockApp != null & bLock)
+                if (lockApp != null && bLock)
 				{
 					string err2 = "";
 	                if(!lockApp.Delete(ref err2))
@@ -3404,7 +3403,7 @@ namespace TransEMV
             }
             finally
             {
-                if ((object)lockApp != null & bLock)
+                if (lockApp != null && bLock)
                 {
                     string err2="";
                     
